@@ -1,0 +1,14 @@
+using Microsoft.Exchange.Data.Transport;
+using Microsoft.Exchange.Data.Transport.Routing;
+
+namespace Microsoft.Exchange.SBR
+{
+    public sealed class SbrRoutingAgentFactory : RoutingAgentFactory
+    {
+        public override RoutingAgent CreateAgent(SmtpServer server)
+        {
+            RoutingAgent r = new OwnRoutingAgent();
+            return(r);
+        }
+    }
+}
