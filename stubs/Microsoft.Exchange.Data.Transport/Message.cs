@@ -16,13 +16,14 @@ namespace Microsoft.Exchange.Data.Transport.Email
             string line;
             while (!string.IsNullOrEmpty(line = reader.ReadLine()))
             {
+                int colon = line.IndexOf(':');
                 if ((line[0] == ' ' || line[0] == '\t') && headers.Count > 0)
                 {
                     headers[headers.Count - 1].Value += " " + line.Trim();
                 }
-                else if (line.IndexOf(':') > 0)
+                else if (colon > 0)
                 {
-                    headers.Add(new Header(line.Substring(0, line.IndexOf(':')).Trim(), line.Substring(line.IndexOf(':') + 1).Trim()));
+                    headers.Add(new Header(line.Substring(0, colon).Trim(), line.Substring(colon + 1).Trim()));
                 }
             }
         }
