@@ -37,6 +37,7 @@ namespace Microsoft.Exchange.SBR
                     eventLogLevel = (int)eventLogRegKey.GetValue("General");
                     if (eventLogLevel >= (int)RoutingDebugLevel.always) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Event logging set to level " + eventLogLevel + ".");
                 }
+                eventLogRegKey.Close();
             }
 
             OnResolvedMessage +=
@@ -100,18 +101,20 @@ namespace Microsoft.Exchange.SBR
 
                     // override routing
                     RoutingDomain rd = new RoutingDomain(routingdomain);
+                    string fromgroupid;
+                    _InternalDomains.TryGetValue(fromdomain, out fromgroupid);
                     foreach (EnvelopeRecipient er in e.MailItem.Recipients)
                     {
                         if (_InternalDomains.ContainsKey(er.Address.DomainPart.ToLower()))
                         {
-                            if (_InternalDomains[fromdomain].Equals(_InternalDomains[er.Address.DomainPart.ToLower()], StringComparison.OrdinalIgnoreCase))
+                            if (_InternalDomains[er.Address.DomainPart.ToLower()].Equals(fromgroupid, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Not overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nGroupID " + _InternalDomains[fromdomain].ToString().ToLower() + " is equal.", EventLogEntryType.Information, 4);
                                 internal_dom++;
                             }
                             else
                             {
-                                if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nRecipient's GroupID " + _InternalDomains[er.Address.DomainPart.ToLower()].ToString().ToLower() + " is not equal to sender's GroupID " + _InternalDomains[fromdomain].ToString().ToLower() + ".", EventLogEntryType.Information, 4);
+                                if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nRecipient's GroupID " + _InternalDomains[er.Address.DomainPart.ToLower()].ToString().ToLower() + " is not equal to sender's GroupID " + fromgroupid + ".", EventLogEntryType.Information, 4);
                                 RoutingOverride ro = new RoutingOverride(rd, DeliveryQueueDomain.UseRecipientDomain);
                                 source.SetRoutingOverride(er, ro);
                                 override_int++;

@@ -19,6 +19,7 @@ namespace Microsoft.Exchange.SBR
 
             RegistryKey k = Registry.LocalMachine.CreateSubKey(@"System\CurrentControlSet\Services\MSExchangeSbrAgent\Diagnostics");
             k.SetValue("General", 0);
+            k.Close();
         }
     } 
 }

@@ -105,10 +105,12 @@ namespace Microsoft.Exchange.SBR.Tests
         [Fact]
         public void RulesOfTheTables()
         {
-            RoutingAgent agent = CreateAgent("contoso.com;domain.example.net\nalice@contoso.com;smarthost.example.net\n", "Partner\n");
+            RoutingAgent agent = CreateAgent("contoso.com;domain.example.net\nalice@contoso.com;smarthost.example.net\nnora@northwind.example.com;smarthost.example.net\n", "Partner\n");
 
             // A sender address entry wins over its domain's entry.
             Assert.Equal(new string[] { Rerouted }, Route(agent, "alice@contoso.com", "Internal", "dan@outside.example.org"));
+            // A sender outside the internal domains reroutes internal recipients too.
+            Assert.Equal(new string[] { Rerouted, Rerouted }, Route(agent, "nora@northwind.example.com", "Internal", "bob@fabrikam.com", "dan@outside.example.org"));
             // A sender in neither table gets no override.
             Assert.Equal(new string[] { null }, Route(agent, "erin@other.example.com", "Internal", "dan@outside.example.org"));
             // An ignored AuthAs value, in any case, stops all overrides.
