@@ -69,9 +69,9 @@ namespace Microsoft.Exchange.SBR
 
                 if (eventLogLevel >= (int)RoutingDebugLevel.full) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Entering OnResolved for message " + messageid + " (\"" + subject + "\").", EventLogEntryType.Information, 1);
 
-                if (!(_IgnoreAuthAsValues.Contains(AuthAsHeader.Value.ToString().ToLower())))
+                if (!(_IgnoreAuthAsValues.Contains(AuthAsHeader.Value.ToLower())))
                 {
-                    if (eventLogLevel >= (int)RoutingDebugLevel.all) EventLog.WriteEntry("Microsoft.Exchange.SBR", "\"X-MS-Exchange-Organization-AuthAs\" header for message " + messageid + " (\"" + subject + "\"):\n" + AuthAsHeader.Value.ToString().ToLower(), EventLogEntryType.Information, 1);
+                    if (eventLogLevel >= (int)RoutingDebugLevel.all) EventLog.WriteEntry("Microsoft.Exchange.SBR", "\"X-MS-Exchange-Organization-AuthAs\" header for message " + messageid + " (\"" + subject + "\"):\n" + AuthAsHeader.Value.ToLower(), EventLogEntryType.Information, 1);
 
                     // exit if domain and mail address are not in the routing table
                     if (!(_RoutingTable.ContainsKey(fromdomain) || _RoutingTable.ContainsKey(fromaddress)))
@@ -109,12 +109,12 @@ namespace Microsoft.Exchange.SBR
                         {
                             if (_InternalDomains[er.Address.DomainPart.ToLower()].Equals(fromgroupid, StringComparison.OrdinalIgnoreCase))
                             {
-                                if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Not overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nGroupID " + _InternalDomains[fromdomain].ToString().ToLower() + " is equal.", EventLogEntryType.Information, 4);
+                                if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Not overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nGroupID " + _InternalDomains[fromdomain].ToLower() + " is equal.", EventLogEntryType.Information, 4);
                                 internal_dom++;
                             }
                             else
                             {
-                                if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nRecipient's GroupID " + _InternalDomains[er.Address.DomainPart.ToLower()].ToString().ToLower() + " is not equal to sender's GroupID " + fromgroupid + ".", EventLogEntryType.Information, 4);
+                                if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nRecipient's GroupID " + _InternalDomains[er.Address.DomainPart.ToLower()].ToLower() + " is not equal to sender's GroupID " + fromgroupid + ".", EventLogEntryType.Information, 4);
                                 RoutingOverride ro = new RoutingOverride(rd, DeliveryQueueDomain.UseRecipientDomain);
                                 source.SetRoutingOverride(er, ro);
                                 override_int++;
@@ -136,7 +136,7 @@ namespace Microsoft.Exchange.SBR
                 }
                 else
                 {
-                    if (eventLogLevel >= (int)RoutingDebugLevel.full) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Exiting OnResolved for message " + messageid + " (\"" + subject + "\"):\nX-MS-Exchange-Organization-AuthAs header \"" + AuthAsHeader.Value.ToString().ToLower() + "\" found in ignore table.\nSBR agent is not processing this mail.", EventLogEntryType.Information, 8);
+                    if (eventLogLevel >= (int)RoutingDebugLevel.full) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Exiting OnResolved for message " + messageid + " (\"" + subject + "\"):\nX-MS-Exchange-Organization-AuthAs header \"" + AuthAsHeader.Value.ToLower() + "\" found in ignore table.\nSBR agent is not processing this mail.", EventLogEntryType.Information, 8);
                     return;
                 }
             }

@@ -7,8 +7,7 @@ namespace Microsoft.Exchange.SBR
     {
         public override RoutingAgent CreateAgent(SmtpServer server)
         {
-            RoutingAgent r = new OwnRoutingAgent();
-            return(r);
+            return new OwnRoutingAgent();
         }
     }
 }
