@@ -109,7 +109,7 @@ namespace Microsoft.Exchange.SBR
                         {
                             if (_InternalDomains[er.Address.DomainPart.ToLower()].Equals(fromgroupid, StringComparison.OrdinalIgnoreCase))
                             {
-                                if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Not overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nGroupID " + _InternalDomains[fromdomain].ToLower() + " is equal.", EventLogEntryType.Information, 4);
+                                if (eventLogLevel >= (int)RoutingDebugLevel.debug) EventLog.WriteEntry("Microsoft.Exchange.SBR", "Not overriding recipient " + er.Address.ToString() + " on " + messageid + " (\"" + subject + "\"):\nGroupID " + fromgroupid + " is equal.", EventLogEntryType.Information, 4);
                                 internal_dom++;
                             }
                             else
